@@ -344,7 +344,7 @@ namespace Gen4FirmwareLoader
 
                 else if (FunctionType == "-ver")
                 {
-
+                    return LoadFirmwareProcessSection2(motor);
                 }
 
             }
@@ -366,7 +366,7 @@ namespace Gen4FirmwareLoader
 
                 else if (FunctionType == "-ver")
                 {
-
+                    return LoadFirmwareProcessSection2(motor);
                 }
 
             }
@@ -427,6 +427,18 @@ namespace Gen4FirmwareLoader
 
             ConsoleUtilities.ConsoleWriteLine(" Success!", ConsoleColor.Green);
 
+            if (FunctionType == "-ver")
+            {
+
+                motor.Disconnect();
+
+                Console.Write("\n");
+                ShowMotorInformation("Motor Information...");
+                Console.Write("\n");
+
+                return 0;
+
+            }
 
             return LoadFirmwareProcessSection3(motor);
 
@@ -708,17 +720,7 @@ namespace Gen4FirmwareLoader
 
             Console.Write("\n");
 
-            ConsoleUtilities.ConsoleWriteLine("Motor Information before Update...", ConsoleColor.Blue);
-            ConsoleUtilities.ConsoleWrite("INV Firmware Version   : ", ConsoleColor.Yellow);
-            ConsoleUtilities.ConsoleWriteLine(INV_Version_Before, ConsoleColor.Cyan);
-            ConsoleUtilities.ConsoleWrite("CIM Firmware Version   : ", ConsoleColor.Yellow);
-            ConsoleUtilities.ConsoleWriteLine(CIM_Version_Before, ConsoleColor.Cyan);
-            ConsoleUtilities.ConsoleWrite("Motor Model           : ", ConsoleColor.Yellow);
-            ConsoleUtilities.ConsoleWriteLine(Motor_Model_Before, ConsoleColor.Cyan);
-            ConsoleUtilities.ConsoleWrite("Motor Type            : ", ConsoleColor.Yellow);
-            ConsoleUtilities.ConsoleWriteLine(Motor_Type_Before, ConsoleColor.Cyan);
-            ConsoleUtilities.ConsoleWrite("FSF Revision          : ", ConsoleColor.Yellow);
-            ConsoleUtilities.ConsoleWriteLine(Motor_FS_Revision_Before, ConsoleColor.Cyan);
+            ShowMotorInformation("Motor Information before Update...");
 
             Console.Write("\n");
             ConsoleUtilities.ConsoleWriteLine("Motor Information after Update...", ConsoleColor.Blue);
@@ -736,6 +738,24 @@ namespace Gen4FirmwareLoader
             Console.Write("\n");
 
             return 0;
+
+        }
+
+        // The motor information read before the update
+        public static void ShowMotorInformation(string Title)
+        {
+
+            ConsoleUtilities.ConsoleWriteLine(Title, ConsoleColor.Blue);
+            ConsoleUtilities.ConsoleWrite("INV Firmware Version   : ", ConsoleColor.Yellow);
+            ConsoleUtilities.ConsoleWriteLine(INV_Version_Before, ConsoleColor.Cyan);
+            ConsoleUtilities.ConsoleWrite("CIM Firmware Version   : ", ConsoleColor.Yellow);
+            ConsoleUtilities.ConsoleWriteLine(CIM_Version_Before, ConsoleColor.Cyan);
+            ConsoleUtilities.ConsoleWrite("Motor Model           : ", ConsoleColor.Yellow);
+            ConsoleUtilities.ConsoleWriteLine(Motor_Model_Before, ConsoleColor.Cyan);
+            ConsoleUtilities.ConsoleWrite("Motor Type            : ", ConsoleColor.Yellow);
+            ConsoleUtilities.ConsoleWriteLine(Motor_Type_Before, ConsoleColor.Cyan);
+            ConsoleUtilities.ConsoleWrite("FSF Revision          : ", ConsoleColor.Yellow);
+            ConsoleUtilities.ConsoleWriteLine(Motor_FS_Revision_Before, ConsoleColor.Cyan);
 
         }
 

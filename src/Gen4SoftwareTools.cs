@@ -21,6 +21,7 @@ namespace Gen4FirmwareLoader
 
             ConsoleUtilities.ConsoleWriteLine("Function (second argument):", ConsoleColor.White);
             ConsoleUtilities.ConsoleWriteLine("  -wrt   Writes the firmware file into the motor", ConsoleColor.Cyan);
+            ConsoleUtilities.ConsoleWriteLine("  -ver   Checks the firmware file and reads the motor's firmware versions, model, type and FSF revision; writes nothing", ConsoleColor.Cyan);
 
             ConsoleUtilities.ConsoleWriteLine("Firmware file (third argument): a name holding 'inv' is an Inverter image, one holding 'cim' a CIM image.", ConsoleColor.White);
 

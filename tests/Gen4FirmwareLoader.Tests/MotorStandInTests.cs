@@ -66,6 +66,21 @@ namespace Gen4FirmwareLoader.Tests
         }
 
         [Fact]
+        public void VersionReadsTheMotorAndWritesNothing()
+        {
+
+            string folder = LoaderRun.NewWorkFolder();
+            WriteImage(folder, "gen4_inv_image.bin");
+
+            var run = RunOverTcp(folder, "-ver", "gen4_inv_image.bin");
+
+            Assert.Equal(0, run.ExitCode);
+            Assert.Matches(@"INV Firmware Version   : 2\.10\s+CIM Firmware Version   : 3\.04\s+Motor Model           : Gen4 3\.0 kW\s+Motor Type            : ECM\s+FSF Revision          : B", run.Output);
+            Assert.DoesNotContain("Write", run.StandInOutput);
+
+        }
+
+        [Fact]
         public void WriteOverRtuRunsTheCimSequence()
         {
 
