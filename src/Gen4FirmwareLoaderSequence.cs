@@ -741,7 +741,7 @@ namespace Gen4FirmwareLoader
 
         }
 
-        // The motor information read before the update
+        // The motor information read when the connection was first made
         public static void ShowMotorInformation(string Title)
         {
 
