@@ -19,7 +19,6 @@ namespace EasyModbus
         public string SerialPort;
         public int Baudrate = 9600;
         public Parity Parity = Parity.Even;
-        public StopBits StopBits = StopBits.One;
         public byte UnitIdentifier = 1;
 
         public int ConnectionTimeout = 1000;
@@ -45,7 +44,7 @@ namespace EasyModbus
 
             if (SerialPort != null)
             {
-                serialPort = new SerialPort(SerialPort, Baudrate, Parity, 8, StopBits);
+                serialPort = new SerialPort(SerialPort, Baudrate, Parity, 8, StopBits.One);
                 serialPort.Open();
                 stream = serialPort.BaseStream;
             }
@@ -138,12 +137,14 @@ namespace EasyModbus
                 head.CopyTo(reply, 0);
                 stream.ReadExactly(reply, 3, rest + 2);
 
-                if (!AppendCRC(reply[0], reply.AsSpan(1, reply.Length - 3).ToArray()).AsSpan().SequenceEqual(reply))
+                byte[] replyPdu = reply[1..^2];
+
+                if (!AppendCRC(reply[0], replyPdu).AsSpan().SequenceEqual(reply))
                 {
                     throw new IOException("Modbus RTU reply with a wrong CRC");
                 }
 
-                reply = reply.AsSpan(1, reply.Length - 3).ToArray();
+                reply = replyPdu;
 
             }
 
