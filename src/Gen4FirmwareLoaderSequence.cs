@@ -105,6 +105,13 @@ namespace Gen4FirmwareLoader
             {
 
                 string[] subwords = words[x + 1].Split('=');
+
+                if (subwords.Length < 2)
+                {
+                    ConsoleUtilities.ConsoleWriteLine("Incorrect command line parameters!", ConsoleColor.Red);
+                    return 1;
+                }
+
                 ConnectionModifiers[x, 0] = subwords[0];
                 ConnectionModifiers[x, 1] = subwords[1];
 
@@ -418,12 +425,26 @@ namespace Gen4FirmwareLoader
 
             ConsoleUtilities.ConsoleWrite("Reading information from the Motor...", ConsoleColor.Cyan);
 
-            INV_Version_Before = motor.ReadINVFWVersion();
-            CIM_Version_Before = motor.ReadCIMFWVersion();
-            Motor_Serial_Number_Before =  motor.ReadSerialNum();
-            Motor_Model_Before = motor.ReadMotorModel();
-            Motor_Type_Before = motor.ReadMotorType();
-            Motor_FS_Revision_Before = motor.ReadMotorFSFRevision();
+            try
+            {
+
+                INV_Version_Before = motor.ReadINVFWVersion();
+                CIM_Version_Before = motor.ReadCIMFWVersion();
+                Motor_Serial_Number_Before =  motor.ReadSerialNum();
+                Motor_Model_Before = motor.ReadMotorModel();
+                Motor_Type_Before = motor.ReadMotorType();
+                Motor_FS_Revision_Before = motor.ReadMotorFSFRevision();
+
+            }
+
+            catch (Exception ex)
+            {
+
+                Console.Write("\n");
+                ConsoleUtilities.ConsoleWriteLine("Failed to read from the motor! " + ex.Message, ConsoleColor.Red);
+                return 1;
+
+            }
 
             ConsoleUtilities.ConsoleWriteLine(" Success!", ConsoleColor.Green);
 
@@ -470,8 +491,11 @@ namespace Gen4FirmwareLoader
                 {
                     motor.EraseCimInvFlash();
                 }
-                catch
+                catch (Exception ex)
                 {
+
+                    ConsoleUtilities.ConsoleWriteLine("Failed to erase the flash area in the CIM! " + ex.Message, ConsoleColor.Red);
+                    return 1;
 
                 }
 
@@ -513,9 +537,12 @@ namespace Gen4FirmwareLoader
                 {
                     motor.EraseCimCimFlash();
                 }
-                catch
+                catch (Exception ex)
                 {
-                
+
+                    ConsoleUtilities.ConsoleWriteLine("Failed to erase the flash area in the CIM! " + ex.Message, ConsoleColor.Red);
+                    return 1;
+
                 }
 
                 if (ConnectionType == "-tcp")
@@ -547,9 +574,12 @@ namespace Gen4FirmwareLoader
                 flashFirmwareFile.Upload(motor);
             }
 
-            catch
+            catch (Exception ex)
             {
-            
+
+                ConsoleUtilities.ConsoleWriteLine("Failed to upload the firmware file! " + ex.Message, ConsoleColor.Red);
+                return 1;
+
             }
 
             if (ConnectionType == "-tcp")
@@ -562,7 +592,7 @@ namespace Gen4FirmwareLoader
             Uploader.Stop();
             TimeSpan UploadTime = Uploader.Elapsed;
 
-            ConsoleUtilities.ConsoleWriteLine("Actual time to upload the firmware file: " + UploadTime.Seconds.ToString() + ":" + UploadTime.Milliseconds.ToString(), ConsoleColor.White);
+            ConsoleUtilities.ConsoleWriteLine("Actual time to upload the firmware file: " + ((int)UploadTime.TotalSeconds).ToString() + ":" + UploadTime.Milliseconds.ToString(), ConsoleColor.White);
 
 
             Console.Write("\n");
@@ -589,8 +619,11 @@ namespace Gen4FirmwareLoader
                 {
                     motor.FlashInv();
                 }
-                catch
+                catch (Exception ex)
                 {
+
+                    ConsoleUtilities.ConsoleWriteLine("Failed to command the CIM to flash the Inverter! " + ex.Message, ConsoleColor.Red);
+                    return 1;
 
                 }
 
@@ -630,8 +663,11 @@ namespace Gen4FirmwareLoader
                 {
                     motor.SetPassword();
                 }
-                catch
+                catch (Exception ex)
                 {
+
+                    ConsoleUtilities.ConsoleWriteLine("Failed to write the password to the motor! " + ex.Message, ConsoleColor.Red);
+                    return 1;
 
                 }
 
@@ -685,12 +721,26 @@ namespace Gen4FirmwareLoader
 
             ConsoleUtilities.ConsoleWrite("Reading Information from the Motor...", ConsoleColor.Cyan);
 
-            INV_Version_After = motor.ReadINVFWVersion();
-            CIM_Version_After = motor.ReadCIMFWVersion();
-            Motor_Serial_Number_After = motor.ReadSerialNum();
-            Motor_Model_After = motor.ReadMotorModel();
-            Motor_Type_After = motor.ReadMotorType();
-            Motor_FS_Revision_After = motor.ReadMotorFSFRevision();
+            try
+            {
+
+                INV_Version_After = motor.ReadINVFWVersion();
+                CIM_Version_After = motor.ReadCIMFWVersion();
+                Motor_Serial_Number_After = motor.ReadSerialNum();
+                Motor_Model_After = motor.ReadMotorModel();
+                Motor_Type_After = motor.ReadMotorType();
+                Motor_FS_Revision_After = motor.ReadMotorFSFRevision();
+
+            }
+
+            catch (Exception ex)
+            {
+
+                Console.Write("\n");
+                ConsoleUtilities.ConsoleWriteLine(" Failed to read from the motor! " + ex.Message, ConsoleColor.Red);
+                return 1;
+
+            }
 
             ConsoleUtilities.ConsoleWriteLine(" Success!", ConsoleColor.Green);
 

@@ -3,9 +3,10 @@
 // at the addresses that Gen4Motor reads, and stores what is written. It keeps the firmware blocks that the loader
 // uploads and prints each write to 9168, 9001 and the password register; when 9168 gets 1 (flash the Inverter) or
 // 9001 gets 12 (reload, the end of the CIM sequence) it prints the byte count and SHA-256 of the image it received.
-// Nothing else: no erase timing, no restart, no password check.
+// Nothing else: no erase timing, no restart, no password check. Given <register>=<value>, it answers the write of
+// that value (the first value of a block write) to that register with exception 4, a failure of the device.
 //
-//   Gen4MotorStandIn -tcp <port>                                          Modbus TCP server on 127.0.0.1
+//   Gen4MotorStandIn -tcp <port> [<register>=<value>]                     Modbus TCP server on 127.0.0.1
 //   Gen4MotorStandIn -rtu <serial port> <baud rate> <parity> <slave address>   Modbus RTU slave
 
 using EasyModbus;
@@ -26,6 +27,7 @@ namespace Gen4MotorStandIn
 
         static ushort[] Registers = new ushort[65536];
         static SortedDictionary<int, byte[]> FirmwareBlocks = new SortedDictionary<int, byte[]>();
+        static string FailingWrite = "";
 
         static void Main(string[] args)
         {
@@ -40,6 +42,8 @@ namespace Gen4MotorStandIn
 
             if (args[0] == "-tcp")
             {
+
+                FailingWrite = args.Length > 2 ? args[2] : "";
 
                 TcpListener listener = new TcpListener(IPAddress.Loopback, int.Parse(args[1]));
                 listener.Start();
@@ -135,6 +139,12 @@ namespace Gen4MotorStandIn
 
                     return reply;
 
+                }
+
+                // Server device failure
+                if ((pdu[0] == 6 || pdu[0] == 16) && (FailingWrite == address + "=" + (pdu[0] == 6 ? value : (pdu[6] << 8) | pdu[7])))
+                {
+                    return new byte[] { (byte)(pdu[0] | 0x80), 4 };
                 }
 
                 if (pdu[0] == 6)

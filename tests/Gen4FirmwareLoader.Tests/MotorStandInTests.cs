@@ -13,7 +13,7 @@ namespace Gen4FirmwareLoader.Tests
     public class MotorStandInTests
     {
 
-        static string WriteImage(string folder, string name)
+        internal static string WriteImage(string folder, string name)
         {
 
             byte[] image = RandomNumberGenerator.GetBytes(5000);
@@ -36,7 +36,7 @@ namespace Gen4FirmwareLoader.Tests
 
         }
 
-        static (int ExitCode, string Output, string StandInOutput) RunOverTcp(string folder, string function, string firmwareFile)
+        internal static (int ExitCode, string Output, string StandInOutput) RunOverTcp(string folder, string function, string firmwareFile, string failingWrite = "")
         {
 
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
@@ -44,7 +44,7 @@ namespace Gen4FirmwareLoader.Tests
             string port = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
             listener.Stop();
 
-            return RunAgainstStandIn(folder, new[] { "-tcp", port }, "-tcp:address=127.0.0.1;port=" + port, function, firmwareFile);
+            return RunAgainstStandIn(folder, new[] { "-tcp", port, failingWrite }, "-tcp:address=127.0.0.1;port=" + port, function, firmwareFile);
 
         }
 
@@ -105,6 +105,52 @@ namespace Gen4FirmwareLoader.Tests
             Assert.Contains("Write 9168 = 10", run.StandInOutput);
             Assert.Contains("Write 9001 = 12", run.StandInOutput);
             Assert.Contains(received, run.StandInOutput);
+
+        }
+
+    }
+
+    // A motor that refuses a step of the sequence, or never answers: the loader stops with an error.
+    public class MotorFailureTests
+    {
+
+        [Theory]
+        [InlineData("gen4_inv_image.bin", "9168=9", "erased successfully")]
+        [InlineData("gen4_cim_image.bin", "9168=10", "erased successfully")]
+        [InlineData("gen4_inv_image.bin", "9200=0", "uploaded successfully")]
+        [InlineData("gen4_inv_image.bin", "9168=1", "The Inverter has been Flashed")]
+        [InlineData("gen4_cim_image.bin", "9000=4764", "The CIM firmware was updated successfully!")]
+        public void WriteStopsAtARefusedStep(string firmwareFile, string failingWrite, string successLine)
+        {
+
+            string folder = LoaderRun.NewWorkFolder();
+            MotorStandInTests.WriteImage(folder, firmwareFile);
+
+            var run = MotorStandInTests.RunOverTcp(folder, "-wrt", firmwareFile, failingWrite);
+
+            Assert.Equal(1, run.ExitCode);
+            Assert.Contains("exception code 4", run.Output);
+            Assert.DoesNotContain(successLine, run.Output);
+            Assert.DoesNotContain("Image received", run.StandInOutput);
+
+        }
+
+        [Fact]
+        public void AMotorThatNeverAnswersEndsInAnError()
+        {
+
+            string folder = LoaderRun.NewWorkFolder();
+            MotorStandInTests.WriteImage(folder, "gen4_inv_image.bin");
+
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+
+            var (exitCode, output) = LoaderRun.Loader(folder, "-tcp:address=127.0.0.1;port=" + ((IPEndPoint)listener.LocalEndpoint).Port, "-ver", "gen4_inv_image.bin");
+
+            listener.Stop();
+
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Failed to read from the motor!", output);
 
         }
 
