@@ -2,7 +2,6 @@ using EasyModbus;
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Ports;
 using System.Threading;
 
 namespace Gen4FirmwareLoader
@@ -339,10 +338,7 @@ namespace Gen4FirmwareLoader
             if (ConnectionType == "-tcp")
             {
 
-                string _Address = appConfigFile.Address;
-                string _Port = appConfigFile.Port;
-
-                motor = new Gen4Motor(_Address, Convert.ToInt32(_Port));
+                motor = new Gen4Motor(appConfigFile.Address, Convert.ToInt32(appConfigFile.Port));
 
                 if (FunctionType == "-wrt")
                 {
@@ -359,12 +355,7 @@ namespace Gen4FirmwareLoader
             else if (ConnectionType == "-rtu")
             {
 
-                string _Comport = appConfigFile.Comport;
-                string _Baudrate = appConfigFile.Baudrate;
-                Parity _Parity = CommunicationsHelper.StringToParity(appConfigFile.Parity);
-                string _SlaveAddress = appConfigFile.SlaveAddress;
-
-                motor = new Gen4Motor(_Comport, Convert.ToInt32(_Baudrate), _Parity, Convert.ToByte(_SlaveAddress));
+                motor = new Gen4Motor(appConfigFile.Comport, Convert.ToInt32(appConfigFile.Baudrate), CommunicationsHelper.StringToParity(appConfigFile.Parity), Convert.ToByte(appConfigFile.SlaveAddress));
 
                 if (FunctionType == "-wrt")
                 {
