@@ -471,9 +471,9 @@ namespace Gen4FirmwareLoader
                 ConsoleUtilities.ConsoleWriteLine("Note: This process will take about 7.5 Seconds!", ConsoleColor.Red);
 
                 ConsoleUtilities.ConsoleWrite("Writing to Register :", ConsoleColor.Cyan);
-                ConsoleUtilities.ConsoleWrite(Convert.ToString(9168), ConsoleColor.Yellow);
+                ConsoleUtilities.ConsoleWrite(Convert.ToString(Gen4Motor.RegisterFlashControl), ConsoleColor.Yellow);
                 ConsoleUtilities.ConsoleWrite(" Value :", ConsoleColor.Cyan);
-                ConsoleUtilities.ConsoleWrite(Convert.ToString(9), ConsoleColor.Yellow);
+                ConsoleUtilities.ConsoleWrite(Convert.ToString(Gen4Motor.FlashControlEraseCimInvFlash), ConsoleColor.Yellow);
                 ConsoleUtilities.ConsoleWriteLine(" to the Motor", ConsoleColor.Cyan);
 
                 motor.AdjustTimeout(7500);
@@ -517,9 +517,9 @@ namespace Gen4FirmwareLoader
                 ConsoleUtilities.ConsoleWriteLine("Note: This process will take about 15 Seconds!", ConsoleColor.Red);
 
                 ConsoleUtilities.ConsoleWrite("Writing to Register :", ConsoleColor.Cyan);
-                ConsoleUtilities.ConsoleWrite(Convert.ToString(9168), ConsoleColor.Yellow);
+                ConsoleUtilities.ConsoleWrite(Convert.ToString(Gen4Motor.RegisterFlashControl), ConsoleColor.Yellow);
                 ConsoleUtilities.ConsoleWrite(" Value :", ConsoleColor.Cyan);
-                ConsoleUtilities.ConsoleWrite(Convert.ToString(10), ConsoleColor.Yellow);
+                ConsoleUtilities.ConsoleWrite(Convert.ToString(Gen4Motor.FlashControlEraseCimCimFlash), ConsoleColor.Yellow);
                 ConsoleUtilities.ConsoleWriteLine(" to the Motor", ConsoleColor.Cyan);
 
                 motor.AdjustTimeout(15000);
@@ -599,9 +599,9 @@ namespace Gen4FirmwareLoader
                 ConsoleUtilities.ConsoleWriteLine("Note: This process could take up to 45 Seconds!", ConsoleColor.Red);
 
                 ConsoleUtilities.ConsoleWrite("Writing to Register :", ConsoleColor.Cyan);
-                ConsoleUtilities.ConsoleWrite(Convert.ToString(9168), ConsoleColor.Yellow);
+                ConsoleUtilities.ConsoleWrite(Convert.ToString(Gen4Motor.RegisterFlashControl), ConsoleColor.Yellow);
                 ConsoleUtilities.ConsoleWrite(" Value :", ConsoleColor.Cyan);
-                ConsoleUtilities.ConsoleWrite(Convert.ToString(1), ConsoleColor.Yellow);
+                ConsoleUtilities.ConsoleWrite(Convert.ToString(Gen4Motor.FlashControlFlashInv), ConsoleColor.Yellow);
                 ConsoleUtilities.ConsoleWriteLine(" to the Motor", ConsoleColor.Cyan);
 
                 motor.AdjustTimeout(45000);
@@ -668,9 +668,9 @@ namespace Gen4FirmwareLoader
                 }
  
                 ConsoleUtilities.ConsoleWrite("Writing to Register :", ConsoleColor.Cyan);
-                ConsoleUtilities.ConsoleWrite(Convert.ToString(9001), ConsoleColor.Yellow);
+                ConsoleUtilities.ConsoleWrite(Convert.ToString(Gen4Motor.RegisterCommand), ConsoleColor.Yellow);
                 ConsoleUtilities.ConsoleWrite(" Value :", ConsoleColor.Cyan);
-                ConsoleUtilities.ConsoleWrite(Convert.ToString(12), ConsoleColor.Yellow);
+                ConsoleUtilities.ConsoleWrite(Convert.ToString(Gen4Motor.CommandReloadFactoryDefaults), ConsoleColor.Yellow);
                 ConsoleUtilities.ConsoleWriteLine(" to the Motor", ConsoleColor.Cyan);
 
                 try
